@@ -64,9 +64,9 @@ namespace MigratePreferences
         {
             Preferences pref = new Preferences(userDir);
             // The new file must load before this check. Its constructor throws when
-            // preferences.xml is absent or has no row, so a profile without the file is skipped
+            // Preferences.xml is absent or has no row, so a profile without the file is skipped
             // entirely.
-            if (File.Exists(userDir + @"\Old\preferences.xml"))
+            if (File.Exists(userDir + @"\Old\Preferences.xml"))
             {
                 Preferences oldPref = new Preferences(userDir + @"\Old");
 
@@ -333,9 +333,8 @@ namespace MigratePreferences
 
         public Preferences(String xmlpath)
         {
-            // Windows paths are not case-sensitive, so this lowercase name matches the
-            // "Preferences.xml" that Main backs up.
-            preferences_XMLPath = xmlpath + @"\preferences.xml";
+            // The same name that Main backs up, so it is found where letter case matters too.
+            preferences_XMLPath = xmlpath + @"\Preferences.xml";
 
             preferences_ds.ReadXml(preferences_XMLPath);
             // Only the first row of the first table is used. An empty file makes this throw, so
