@@ -8,14 +8,16 @@ namespace MigratePreferences.Tests
 {
     public class MigratePreferencesTests
     {
-        // A scratch copy of the sample profiles tree in stubs/Users; returns its Users folder.
+        // The sample profiles tree in stubs/Users, as copied beside the tests.
+        static readonly string Sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "Users");
+
+        // A scratch copy of the sample profiles tree; returns its Users folder.
         static string CopySample()
         {
             string users = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Users");
-            string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "Users");
-            foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(Sample, "*", SearchOption.AllDirectories))
             {
-                string copy = users + file.Substring(sample.Length);
+                string copy = users + file.Substring(Sample.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(copy));
                 File.Copy(file, copy);
             }
@@ -102,7 +104,7 @@ namespace MigratePreferences.Tests
             Assert.True(partial.DisplayToneFrequency);
             Assert.Equal("B", partial.ShowWaterfallSpectrum);
 
-            File.Copy(Path.Combine(AppFolder(CopySample(), "other"), "Preferences.xml"), file, true);
+            File.Copy(Path.Combine(AppFolder(Sample, "other"), "Preferences.xml"), file, true);
             Preferences pref = new Preferences(dir);
             pref.WindowSize = new Size(1, 2);
             pref.TxWindowTextColor = Color.Teal;
