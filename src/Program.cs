@@ -19,7 +19,7 @@ namespace MigratePreferences
             // the rest of the path. This assumes the user name occurs exactly once in the path. If
             // it is missing, firstString has one element and reading index 1 throws before the
             // loop runs. If it repeats, the suffix is cut short.
-            string[] firstString = Regex.Split(localAppDate, Environment.UserName);
+            string[] firstString = Regex.Split(localAppDate, Regex.Escape(Environment.UserName));
             string firstPart = firstString[0];
             string lastPart = firstString[1];
 

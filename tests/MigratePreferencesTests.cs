@@ -27,18 +27,18 @@ namespace MigratePreferences.Tests
         // The application folder of a profile, named as in the sample tree.
         static string AppFolder(string users, string profile)
         {
-            string local = Path.Combine(users, "me", "AppData", "Local");
+            string local = Path.Combine(Sample, "me", "AppData", "Local");
             return Path.Combine(users, profile, "AppData", "Local", Path.GetFileName(Directory.GetDirectories(local)[0]));
         }
 
-        // Starts the built program as the current user "me" of the given profiles tree.
-        static void Run(string users, string argument)
+        // Starts the built program as the current user (by default "me") of the given profiles tree.
+        static void Run(string users, string argument, string user = "me")
         {
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + typeof(Preferences).Assembly.Location + "\" " + argument);
             start.UseShellExecute = false;
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
-            start.EnvironmentVariables["USER"] = "me";
-            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(users, "me", "AppData", "Local");
+            start.EnvironmentVariables["USER"] = user;
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(users, user, "AppData", "Local");
             using (Process process = Process.Start(start))
             {
                 process.WaitForExit();
@@ -69,6 +69,12 @@ namespace MigratePreferences.Tests
             Assert.Equal(70, pref.MCDSplitterDistance);
             Assert.Equal(55, old.MCDSplitterDistance);
             Assert.Equal(oldText, File.ReadAllText(Path.Combine(me, "Old", "Preferences.xml")));
+
+            // A user name with regex metacharacters is still found in the local app-data path.
+            users = CopySample();
+            Directory.Move(Path.Combine(users, "me"), Path.Combine(users, "me (2)"));
+            Run(users, "me", "me (2)");
+            Assert.Equal(old.WindowLocation, new Preferences(AppFolder(users, "me (2)")).WindowLocation);
         }
 
         [Fact]
