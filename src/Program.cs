@@ -17,11 +17,11 @@ namespace MigratePreferences
             // Splits the current user's local app-data path on the user name, so one path serves
             // as a template for every profile. The prefix is the profiles root and the suffix is
             // the rest of the path. This assumes the user name occurs exactly once in the path. If
-            // it is missing, firstString has one element and reading index 1 throws before the
+            // it is missing, pathParts has one element and reading index 1 throws before the
             // loop runs. If it repeats, the suffix is cut short.
-            string[] firstString = Regex.Split(localAppData, Regex.Escape(Environment.UserName));
-            string firstPart = firstString[0];
-            string lastPart = firstString[1];
+            string[] pathParts = Regex.Split(localAppData, Regex.Escape(Environment.UserName));
+            string firstPart = pathParts[0];
+            string lastPart = pathParts[1];
 
             DirectoryInfo users = new DirectoryInfo(firstPart);
             foreach (DirectoryInfo item in users.GetDirectories())
